@@ -1,0 +1,7 @@
+using System.Windows.Forms;
+
+namespace CrimeAndPunishmentLauncher;
+
+public enum ServerState { Checking, Online, Offline }
+
+public enum ButtonIcon { None, Play, Download }

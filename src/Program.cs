@@ -1,0 +1,14 @@
+namespace CrimeAndPunishmentLauncher;
+
+static class Program
+{
+    [STAThread]
+    static void Main(string[] args)
+    {
+        LaunchOptions.Parse(args);
+        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm());
+    }
+}

@@ -6,7 +6,6 @@ static class Program
     static void Main(string[] args)
     {
         LaunchOptions.Parse(args);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         Application.Run(new MainForm());

@@ -8,7 +8,7 @@ public sealed record ReleaseNoteLine(bool Bullet, string Text);
 
 /// Блок заметок под одной шапкой «## заголовок | yyyy-MM-dd». Строки до
 /// первой шапки идут в блок без заголовка.
-public sealed record ReleaseNote(string Title, DateOnly? Date, List<ReleaseNoteLine> Lines);
+public sealed record ReleaseNote(string Title, DateTime? Date, List<ReleaseNoteLine> Lines);
 
 /// Заметки о выпуске — свой файл на язык, /launcher/notes/<язык>.md на сервере.
 /// Сервер может не отдавать файла — тогда берём то, что уже лежит локально.
@@ -65,11 +65,11 @@ static class ReleaseNotes
             if (trimmed.StartsWith("## ", StringComparison.Ordinal))
             {
                 var title = trimmed[3..];
-                DateOnly? date = null;
+                DateTime? date = null;
                 int sep = title.LastIndexOf('|');
                 if (sep >= 0)
                 {
-                    if (DateOnly.TryParseExact(title[(sep + 1)..].Trim(), "yyyy-MM-dd",
+                    if (DateTime.TryParseExact(title[(sep + 1)..].Trim(), "yyyy-MM-dd",
                             CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)) date = d;
                     title = title[..sep];
                 }

@@ -65,7 +65,7 @@ internal static class L
 	{
 		// A test override, as hex layout ids.
 		if (LaunchOptions.KeyboardLayouts is { } forced)
-			return [.. forced.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+			return [.. forced.Split(',', StringSplitOptions.RemoveEmptyEntries)
 				.Select(id => int.TryParse(id,
 							System.Globalization.NumberStyles.HexNumber, null, out var n) ? n & 0xFFFF : 0)];
 

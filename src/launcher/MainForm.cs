@@ -397,7 +397,6 @@ internal sealed class MainForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = L.T("BrowseTitle"),
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = true,
             SelectedPath = Directory.Exists(_folderBox.Text) ? _folderBox.Text : "",
         };

@@ -1,0 +1,3 @@
+namespace CrimeAndPunishmentLauncher;
+
+public sealed record UpdateResult(int Total, int Downloaded, long DownloadedBytes, int Removed);

@@ -37,7 +37,7 @@ internal sealed class LauncherSettings
 					return loaded;
 			}
 		}
-		catch (Exception ex) when (ex is IOException or JsonException)
+		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
 		{
 			Debug.WriteLine($"settings: {ex.Message}");
 		}
@@ -52,7 +52,7 @@ internal sealed class LauncherSettings
 			Directory.CreateDirectory(SettingsDir);
 			File.WriteAllText(SettingsPath, JsonSerializer.Serialize(this));
 		}
-		catch (IOException ex)
+		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 		{
 			// Not fatal — worst case the next run starts from the defaults.
 			Debug.WriteLine($"settings: {ex.Message}");

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace CrimeAndPunishmentLauncher.Tests;
@@ -40,7 +42,7 @@ public sealed class RulesTests
     }
 
     [Fact]
-    public void Settings_survive_a_save_and_a_broken_file_gives_the_defaults()
+    public void Settings_survive_a_save_and_a_broken_or_unreadable_file_gives_the_defaults()
     {
         var dir = Path.Combine(Path.GetTempPath(), "gu4-settings-" + Guid.NewGuid().ToString("N"));
         LaunchOptions.Parse(["--data-dir=" + dir]);
@@ -54,12 +56,30 @@ public sealed class RulesTests
             var defaults = LauncherSettings.Load();
             Assert.Equal(LauncherSettings.DefaultGameFolder, defaults.GameFolder);
             Assert.Null(defaults.Language);
+
+            // A file this user may not read or write: defaults, and a save that is not fatal.
+            // Root reads every file, so the file system user is switched for this thread.
+            File.WriteAllText(Path.Combine(dir, "settings.json"), "{\"GameFolder\":\"/games/gu4\"}");
+            Process.Start("chmod", "000 " + Path.Combine(dir, "settings.json"))!.WaitForExit();
+            setfsuid(65534);
+            try
+            {
+                Assert.Equal(LauncherSettings.DefaultGameFolder, LauncherSettings.Load().GameFolder);
+                new LauncherSettings().Save();
+            }
+            finally
+            {
+                setfsuid(0);
+            }
         }
         finally
         {
             Directory.Delete(dir, true);
         }
     }
+
+    [DllImport("libc")]
+    private static extern int setfsuid(uint fsuid);
 
     [Fact]
     public void ReleaseNotes_parse_headers_bullets_and_continued_lines()

@@ -81,7 +81,7 @@ internal sealed class MainForm : Form
         _closeButton = new CaptionButton(closing: true);
         _languageSwitch = new LanguageSwitch(L.Languages.Select(l => l.ToUpperInvariant()).ToArray());
 
-        _folderField = new RoundedPanel { Location = new Point(S(40), S(282)), Size = new Size(S(404), S(40)) };
+        _folderField = new RoundedPanel { Location = new Point(ColumnLeft, S(282)), Size = new Size(S(404), S(40)) };
         _folderBox = new TextBox
         {
             BorderStyle = BorderStyle.None,
@@ -96,10 +96,10 @@ internal sealed class MainForm : Form
             ForeColor = Theme.TextMuted,
             BackColor = Theme.Background,
             Font = UiScale.Font("Segoe UI", 9.5f),
-            Location = new Point(S(40), S(350)),
+            Location = new Point(ColumnLeft, S(350)),
             Size = new Size(S(300), S(22)),
         };
-        _progress = new GameProgressBar { Location = new Point(S(40), S(378)), Width = S(300) };
+        _progress = new GameProgressBar { Location = new Point(ColumnLeft, S(378)), Width = S(300) };
         _actionButton = new FlatButton
         {
             Primary = true,
@@ -284,8 +284,7 @@ internal sealed class MainForm : Form
         g.Clear(Theme.Background);
         g.SmoothingMode = SmoothingMode.AntiAlias;
         using var warm = new GraphicsPath();
-        var warmRect = new RectangleF(-S(160), -S(170), S(820), S(420));
-        warm.AddEllipse(warmRect);
+        warm.AddEllipse(new RectangleF(-S(160), -S(170), S(820), S(420)));
         using var glow = new PathGradientBrush(warm)
         {
             CenterPoint = new PointF(S(250), S(110)),

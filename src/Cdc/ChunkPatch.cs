@@ -1,3 +1,6 @@
+using System.Security.Cryptography;
+using System.Text;
+
 namespace CrimeAndPunishmentLauncher.Cdc;
 
 /// Заплатка обновления — только куски нового файла, которых нет в старом;
@@ -40,7 +43,7 @@ public static class ChunkPatch
         var old = oldList.ToIndex();
         var fromPatch = new Dictionary<ChunkId, (long Offset, int Length)>();
         using var p = File.OpenRead(patchPath);
-        using (var r = new BinaryReader(p, System.Text.Encoding.UTF8, leaveOpen: true))
+        using (var r = new BinaryReader(p, Encoding.UTF8, leaveOpen: true))
         {
             if (r.ReadUInt32() != Magic) throw new InvalidDataException("Неизвестный формат заплатки");
             while (p.Position < p.Length)
@@ -52,7 +55,7 @@ public static class ChunkPatch
             }
         }
         using var src = File.OpenRead(oldFile);
-        using var sha = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
+        using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         var buf = new byte[FastCdc.MaxSize];
         using (var dst = File.Create(outFile))
         {

@@ -67,7 +67,7 @@ internal static class L
 		if (LaunchOptions.KeyboardLayouts is { } forced)
 			return [.. forced.Split(',', StringSplitOptions.RemoveEmptyEntries)
 				.Select(id => int.TryParse(id,
-							System.Globalization.NumberStyles.HexNumber, null, out var n) ? n & 0xFFFF : 0)];
+							NumberStyles.HexNumber, null, out var n) ? n & 0xFFFF : 0)];
 
 		var count = GetKeyboardLayoutList(0, null);
 		if (count <= 0) return [];

@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace CrimeAndPunishmentLauncher;
 
 public enum ServerState { Checking, Online, Offline }
